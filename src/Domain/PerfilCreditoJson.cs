@@ -1,0 +1,6 @@
+namespace TelleTo.Domain
+{
+    public class PerfilCreditoJson
+    {
+    }
+}

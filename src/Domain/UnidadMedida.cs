@@ -1,0 +1,8 @@
+namespace TelleTo.Domain
+{
+    public class UnidadMedida
+    {
+        public int idPresentacion { get; set; }
+        public string Descripcion { get; set; }
+    }
+}
