@@ -1260,7 +1260,7 @@ namespace TelleTo
                     //Se asigna los parametros para el query de insert del pedido
                     command.Parameters.Add(new SqlParameter("@Documento", consecutivo));
                     command.Parameters.Add(new SqlParameter("@IdCliente", pedido.cliCod));
-                    command.Parameters.Add(new SqlParameter("@IdContacto", 0));
+                    command.Parameters.Add(new SqlParameter("@IdContacto", (object)0));
                     command.Parameters.Add(new SqlParameter("@FechaPedido", DateTime.Today));
                     command.Parameters.Add(new SqlParameter("@FechaDespacho", DateTime.Today));
                     command.Parameters.Add(new SqlParameter("@Estado", WebConfigurationManager.AppSettings["estadoPedido"].ToString()));
@@ -1282,8 +1282,8 @@ namespace TelleTo
                     else
                         command.Parameters.Add(new SqlParameter("@IdBodega", 1));
                     command.Parameters.Add(new SqlParameter("@IdRuta", customer.IdZona));
-                    command.Parameters.Add(new SqlParameter("@Redondeo", 0.00M));
-                    command.Parameters.Add(new SqlParameter("@Multiplo", 0));
+                    command.Parameters.Add(new SqlParameter("@Redondeo", (object)0.00M));
+                    command.Parameters.Add(new SqlParameter("@Multiplo", (object)0));
                     command.Parameters.Add(new SqlParameter("@NombreCliente", customer.Nombre));
                     command.Parameters.Add(new SqlParameter("@Plazo", customer.Plazo));
 
@@ -3081,7 +3081,7 @@ namespace TelleTo
                     //Se asigna los parametros para el query de insert del pedido
                     command.Parameters.Add(new SqlParameter("@Documento", pedido.consecutivo));
                     command.Parameters.Add(new SqlParameter("@IdCliente", pedido.cliCod));
-                    command.Parameters.Add(new SqlParameter("@IdContacto", 0));
+                    command.Parameters.Add(new SqlParameter("@IdContacto", (object)0));
                     command.Parameters.Add(new SqlParameter("@FechaPedido", fecha));
                     command.Parameters.Add(new SqlParameter("@FechaDespacho", fecha));
                     command.Parameters.Add(new SqlParameter("@Estado", WebConfigurationManager.AppSettings["estadoPedido"].ToString()));
@@ -3098,8 +3098,8 @@ namespace TelleTo
                     command.Parameters.Add(new SqlParameter("@Realizador", "Pedido realizado por: " + pedido.agente));
                     command.Parameters.Add(new SqlParameter("@IdBodega", 1));
                     command.Parameters.Add(new SqlParameter("@IdRuta", customer.IdZona));
-                    command.Parameters.Add(new SqlParameter("@Redondeo", 0.00M));
-                    command.Parameters.Add(new SqlParameter("@Multiplo", 0));
+                    command.Parameters.Add(new SqlParameter("@Redondeo", (object)0.00M));
+                    command.Parameters.Add(new SqlParameter("@Multiplo", (object)0));
                     command.Parameters.Add(new SqlParameter("@NombreCliente", customer.Nombre));
                     command.Parameters.Add(new SqlParameter("@Plazo", customer.Plazo));
 
