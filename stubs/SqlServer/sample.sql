@@ -34,18 +34,19 @@ insert into INDE001 (IdArticulo, IdBodega, Saldo) values
     ('1001', 1, 60), ('1001', 2, 40), ('1002', 1, 20), ('1002', 2, 30), ('1003', 1, 80), ('1003', 2, 0),
     ('1004', 1, 0), ('1004', 2, 0), ('1005', 1, 200), ('1005', 2, 40), ('1006', 1, 30), ('1006', 2, 0);
 
--- orders: one pending, one delivered (Estado 4), one older than MaxDiasPedido, one under the custom consecutive
+-- orders: one pending (1003 sold under today's price), one delivered (Estado 4), one older than MaxDiasPedido,
+-- one under the custom consecutive
 insert into VEMA005 (Documento, IdCliente, IdContacto, FechaPedido, FechaDespacho, Estado, Cotizacion, IdMoneda, IdVendedor,
                      DescExento, DescGravado, MontoExento, MontoGravado, ImpVenta, TipoCambio, Observaciones, Realizador,
                      IdBodega, IdRuta, Redondeo, Multiplo, Plazo, NombreCliente) values
-    ('00000120', 'C001', 0, localtimestamp - interval '2 days', localtimestamp - interval '2 days', 1, '', 1, 1, 500, 375, 10000, 7125, 877.50, 505.50, 'Pendiente', 'Pedido realizado por: 1', 1, 1, 0, 0, 30, 'Pulperia La Esquina'),
+    ('00000120', 'C001', 0, localtimestamp - interval '2 days', localtimestamp - interval '2 days', 1, '', 1, 1, 500, 350, 10000, 6650, 864.50, 505.50, 'Pendiente', 'Pedido realizado por: 1', 1, 1, 0, 0, 30, 'Pulperia La Esquina'),
     ('00000119', 'C002', 0, localtimestamp - interval '5 days', localtimestamp - interval '5 days', 4, '', 1, 2, 0, 0, 6650, 0, 0, 504.00, 'Entregado', 'Pedido realizado por: 2', 1, 2, 0, 0, 15, 'Super El Ahorro'),
     ('00000118', 'C003', 0, localtimestamp - interval '60 days', localtimestamp - interval '60 days', 1, '', 1, 1, 0, 0, 3000, 0, 0, 500.00, 'Viejo', 'Pedido realizado por: 1', 1, 1, 0, 0, 8, 'Abastecedor Los Pinos'),
     ('TMAS000001', 'C002', 0, localtimestamp - interval '10 days', localtimestamp - interval '10 days', 4, '', 1, 2, 0, 0, 1900, 0, 0, 503.00, 'App', 'Pedido realizado por: 2', 1, 2, 0, 0, 15, 'Super El Ahorro');
 insert into VEDE007 (Documento, IdArticulo, CantPedida, CantEntregada, CantEntrAnt, CantEntrTotal, PrecioLista, Descuento,
                      Total, ImpVenta, TipoCambio, IdItem, NombreArticulo) values
     ('00000120', '1001', 10, 0, 0, 0, 1000, 5, 9500, 0, 505.50, 1, 'Arroz Blanco 1kg'),
-    ('00000120', '1003', 5, 0, 0, 0, 1500, 5, 7125, 0.13, 505.50, 2, 'Frijoles Negros 900g'),
+    ('00000120', '1003', 5, 0, 0, 0, 1400, 5, 6650, 0.13, 505.50, 2, 'Frijoles Negros 900g'),
     ('00000119', '1001', 7, 7, 0, 7, 950, 0, 6650, 0, 504.00, 1, 'Arroz Blanco 1kg'),
     ('00000118', '1001', 3, 0, 0, 0, 1000, 0, 3000, 0, 500.00, 1, 'Arroz Blanco 1kg'),
     ('TMAS000001', '1002', 1, 1, 0, 1, 1900, 0, 1900, 0, 503.00, 1, 'Arroz Integral 2kg');
