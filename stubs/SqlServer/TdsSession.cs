@@ -48,7 +48,7 @@ sealed class TdsSession
                 {
                     case PreLogin: Send(PreLoginReply()); break;
                     case Login7: if (!Login(body)) return; break;
-                    case SqlBatch: Execute(Encoding.Unicode.GetString(body, SkipAllHeaders(body), body.Length - SkipAllHeaders(body)), null, false); break;
+                    case SqlBatch: Execute(Encoding.Unicode.GetString(body[SkipAllHeaders(body)..]), null, false); break;
                     case Rpc: ExecuteRpc(body); break;
                     case TransactionManager: Transaction(body); break;
                     default: throw new NotSupportedException("TDS message type " + type);
