@@ -17,20 +17,15 @@ static class Service
     public static JsonNode? Post(string operation, object body, string app = "") =>
         JsonNode.Parse(Send(HttpMethod.Post, app, operation, JsonSerializer.Serialize(body)));
 
-    public static string Fault(string query, string app = "")
-    {
-        using var response = Http.Send(new HttpRequestMessage(HttpMethod.Get, app + "LorlenoAPI.svc/" + query));
-        Assert.False(response.IsSuccessStatusCode);
-        return response.Content.ReadAsStringAsync().Result;
-    }
+    public static string Fault(string query, string app = "") => Send(HttpMethod.Get, app, query, null, success: false);
 
-    static string Send(HttpMethod method, string app, string path, string? body)
+    static string Send(HttpMethod method, string app, string path, string? body, bool success = true)
     {
         var request = new HttpRequestMessage(method, app + "LorlenoAPI.svc/" + path);
         if (body != null) request.Content = new StringContent(body, Encoding.UTF8, "application/json");
         using var response = Http.Send(request);
         string text = response.Content.ReadAsStringAsync().Result;
-        Assert.True(response.IsSuccessStatusCode, text);
+        Assert.True(response.IsSuccessStatusCode == success, text);
         return text;
     }
 
