@@ -16,6 +16,14 @@ static class Dialect
             limit = " limit " + top.Groups[1].Value;
             sql = "select " + sql.Substring(top.Length).TrimEnd().TrimEnd(';');
         }
+        // the table hint (UPDLOCK, HOLDLOCK) holds the table against the others that read it so, and against its writers,
+        // until the transaction ends
+        Match hint = Regex.Match(sql, @"\bfrom\s+(\w+)\s+with\s*\(\s*updlock\s*,\s*holdlock\s*\)", I);
+        if (hint.Success)
+        {
+            string table = hint.Groups[1].Value;
+            sql = $"lock table {table} in share row exclusive mode; " + sql.Remove(hint.Index, hint.Length).Insert(hint.Index, "from " + table);
+        }
         // LIKE with a bracket class, such as '%[a-zA-Z]%', is SQL's SIMILAR TO
         sql = Regex.Replace(sql, @"\blike(\s*'[^']*\[[^']*')", "similar to$1", I);
 
