@@ -1652,7 +1652,7 @@ namespace TelleTo
             string consecutivo = "";
             string response = "";
 
-            StringBuilder query = new StringBuilder("select TOP 1 Documento from VEMA005 WHERE Documento not like '%[a-zA-Z]%' ORDER BY Documento DESC");
+            StringBuilder query = new StringBuilder("select TOP 1 Documento from VEMA005 WITH (UPDLOCK, HOLDLOCK) WHERE Documento not like '%[a-zA-Z]%' ORDER BY Documento DESC");
 
 
             using (SqlCommand command = new SqlCommand(string.Format(query.ToString(), new object[0]), connection, transaction))
@@ -1685,7 +1685,7 @@ namespace TelleTo
             string consecutivo = "TMAS000000";
             string response = "";
 
-            StringBuilder query = new StringBuilder("select TOP 1 Documento from VEMA005 WHERE Documento like '%TMAS%' ORDER BY Documento DESC");
+            StringBuilder query = new StringBuilder("select TOP 1 Documento from VEMA005 WITH (UPDLOCK, HOLDLOCK) WHERE Documento like '%TMAS%' ORDER BY Documento DESC");
 
             using (SqlCommand command = new SqlCommand(string.Format(query.ToString(), new object[0]), connection, transaction))
             {

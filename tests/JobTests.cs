@@ -122,6 +122,16 @@ public class JobTests
         var items = Get("getOrderItems?codigoPedido=" + number)!.AsArray();
         Assert.Equal(new[] { "1003", "1004" }, Skus(items).OrderBy(s => s));
         Assert.Equal(5400m, (decimal)items.First(i => (string)i!["Sku"]! == "1003")!["Total"]!);
+
+        // two orders at the same time, to two applications of the service, held while they read the prices,
+        // take the next two numbers
+        using var prices = Erp();
+        using var hold = prices.BeginTransaction();
+        new Npgsql.NpgsqlCommand("lock table INPA006", prices, hold).ExecuteNonQuery();
+        var both = new[] { "", "grupo/" }.Select(app => Task.Run(() => (string)Post("insertaPedido", Order("C002", null, ("1002", 1, false)), app)!)).ToArray();
+        for (int i = 0; i < 300 && (long)Row("select count(*) from pg_stat_activity where wait_event_type = 'Lock'")[0]! < 2; i++) Thread.Sleep(100);
+        hold.Commit();
+        Assert.Equal(new[] { highest + 2, highest + 3 }, both.Select(t => int.Parse(t.Result)).OrderBy(n => n));
     }
 
     [Fact]

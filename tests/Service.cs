@@ -39,10 +39,16 @@ static class Service
         }),
     };
 
+    public static NpgsqlConnection Erp()
+    {
+        var connection = new NpgsqlConnection("Host=127.0.0.1;Username=lorleno;Password=lorleno;Database=erp");
+        connection.Open();
+        return connection;
+    }
+
     public static object?[] Row(string sql, params object[] values)
     {
-        using var connection = new NpgsqlConnection("Host=127.0.0.1;Username=lorleno;Password=lorleno;Database=erp");
-        connection.Open();
+        using var connection = Erp();
         using var command = new NpgsqlCommand(sql, connection);
         foreach (object value in values) command.Parameters.Add(new NpgsqlParameter { Value = value });
         using var reader = command.ExecuteReader();
