@@ -1633,7 +1633,7 @@ namespace TelleTo
             smtpClient.Timeout = 10000;
             smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
             smtpClient.UseDefaultCredentials = false;
-            smtpClient.Credentials = new System.Net.NetworkCredential("notifier@mailer.example", "<SMTP_PASSWORD>");
+            smtpClient.Credentials = new System.Net.NetworkCredential("notifier@mailer.example", WebConfigurationManager.AppSettings["Password_Correo"]);
 
             MailMessage mail = new MailMessage("developer@mailer.example",
                 "alerts@mailer.example",
