@@ -1377,6 +1377,7 @@ namespace TelleTo
                 catch (Exception ex)
                 {
                     valsanorErrorNotificationBeta("Error insertando linea del pedido: " + line.Documento + ", producto " + line.IdArticulo + ", por una cantidad de " + line.CantPedida + ". Descripcion del error : " + ex.ToString());
+                    throw;
                 }
             }
         }
