@@ -2101,7 +2101,7 @@ namespace TelleTo
                         }
 
                         cliente.Transporte = 0;
-                        cliente.Comision = Convert.ToDecimal(reader["Comision1"]);
+                        cliente.Comision = reader["Comision1"] == DBNull.Value ? 0 : Convert.ToDecimal(reader["Comision1"]);
                         if (reader["IdVendedor"] == DBNull.Value)
                         {
                             cliente.Agente = 0;
@@ -2286,7 +2286,7 @@ namespace TelleTo
                         }
 
                         cliente.Transporte = 0;
-                        cliente.Comision = Convert.ToDecimal(reader["Comision1"]);
+                        cliente.Comision = reader["Comision1"] == DBNull.Value ? 0 : Convert.ToDecimal(reader["Comision1"]);
                         if (reader["IdVendedor"] == DBNull.Value)
                         {
                             cliente.Agente = 0;

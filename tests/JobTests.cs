@@ -49,6 +49,8 @@ public class JobTests
         var synced = Get("syncClients?code=x&seconds=60")!.AsArray();
         Assert.Equal(active, Skus(synced, "ExternalId").OrderBy(id => id));
         Assert.All(synced, c => Assert.True((bool)c!["Activo"]!));
+        // C003's zone has no seller
+        Assert.Equal(0m, (decimal)synced.First(c => (string)c!["ExternalId"]! == "C003")!["Comision"]!);
     }
 
     [Fact]

@@ -1,13 +1,14 @@
 -- Stand-in for SQL Server: a small ERP to start with, its dates counted back from today.
 
 insert into VEPA001 values (1, 'Ana Solano', 5.00), (2, 'Luis Mora', 3.50);
-insert into VEPA002 values (1, 'Centro', 1), (2, 'Norte', 2);
+-- zone 3 has no seller (C003's)
+insert into VEPA002 values (1, 'Centro', 1), (2, 'Norte', 2), (3, 'Sur', null);
 
 insert into CCPA001 (IdCliente, Descripcion, EMail, Direccion, Telefono, Notas, IdListaPrecio, IdZona,
                      LimiteColones, SaldoColones, Descuento, Plazo, Activo) values
     ('C001', 'Pulperia La Esquina', 'esquina@example.com', 'San Jose, Calle 1', '2222-1111', 'Esquina del parque', 1, 1, 500000, 120000, 5.00, 30, true),
     ('C002', 'Super El Ahorro', 'ahorro@example.com', 'Heredia centro', '2260-2222', null, 2, 2, 1000000, 0, 0, 15, true),
-    ('C003', 'Abastecedor Los Pinos', 'pinos@example.com', 'Cartago', '2550-3333', null, 1, 1, 300000, 50000, 0, 8, true),
+    ('C003', 'Abastecedor Los Pinos', 'pinos@example.com', 'Cartago', '2550-3333', null, 1, 3, 300000, 50000, 0, 8, true),
     ('C004', 'Pulperia La Esquina', 'esquina2@example.com', 'Alajuela, Barrio Norte', '2440-4444', null, 1, 2, 200000, 0, 2.00, 30, true),
     ('C005', 'Cliente Inactivo', null, 'Limon', null, null, 1, 1, 0, 0, 0, 0, false);
 
