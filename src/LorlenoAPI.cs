@@ -2665,11 +2665,11 @@ namespace TelleTo
                 {
                     if (multibodega != null && multibodega.ToString().Equals("S"))
                     {
-                        query.Append("select p.Descripcion as DESCRIPCION, pr.Precio as PRECIO, bod.Saldo as DISPONIBLE, LTRIM(RTRIM(p.IdArticulo)) as ARTICULO, p.Impuesto as IMPUESTO, LTRIM(RTRIM(p.IdArticulo)) as ID, p.MontoImpuesto ");
+                        query.Append("select p.Descripcion as DESCRIPCION, pr.Precio as PRECIO, p.CantUnidDiferente as UNIDAD, bod.Saldo as DISPONIBLE, LTRIM(RTRIM(p.IdArticulo)) as ARTICULO, p.Impuesto as IMPUESTO, LTRIM(RTRIM(p.IdArticulo)) as ID, p.MontoImpuesto ");
                     }
                     else
                     {
-                        query.Append("select p.Descripcion as DESCRIPCION, pr.Precio as PRECIO, p.SaldoGeneral as DISPONIBLE, LTRIM(RTRIM(p.IdArticulo)) as ARTICULO, p.Impuesto as IMPUESTO, LTRIM(RTRIM(p.IdArticulo)) as ID, p.MontoImpuesto ");
+                        query.Append("select p.Descripcion as DESCRIPCION, pr.Precio as PRECIO, p.CantUnidDiferente as UNIDAD, p.SaldoGeneral as DISPONIBLE, LTRIM(RTRIM(p.IdArticulo)) as ARTICULO, p.Impuesto as IMPUESTO, LTRIM(RTRIM(p.IdArticulo)) as ID, p.MontoImpuesto ");
                     }
                     
                     query.Append(" from INPA001 p ");

@@ -78,6 +78,11 @@ public class JobTests
         var soap = catalog.First(p => (string)p!["Sku"]! == "1005")!;
         Assert.Equal(13m, (decimal)soap["Impuesto"]!);
         Assert.Equal("N", (string)soap["Exento"]!);
+
+        // pricePerTotalWeight: the box of 12 at list 1's price, and the boxes in warehouse 2
+        var box = Get("getFullCatalogPricesByCustomer?customerExternalId=C001", "variante/")!.AsArray().First(p => (string)p!["Sku"]! == "1005")!;
+        Assert.Equal(18000m, (decimal)box["Price"]!);
+        Assert.Equal(3, (int)box["Qty"]!);
     }
 
     [Fact]
