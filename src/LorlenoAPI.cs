@@ -3170,7 +3170,7 @@ namespace TelleTo
                     queryLinea.Clear();
                     if (existeProducto)
                     {
-                        queryLinea.AppendFormat("update {0} set CantPedida += @CantPedida, CantEntregada += @CantEntregada, CantEntrTotal +=@CantEntrTotal, Descuento += @Descuento, Total += @Total where Documento = @Documento and IdArticulo = @IdArticulo ", insertaEn);
+                        queryLinea.AppendFormat("update {0} set CantPedida += @CantPedida, CantEntregada += @CantEntregada, CantEntrTotal +=@CantEntrTotal, Descuento = @Descuento, Total += @Total where Documento = @Documento and IdArticulo = @IdArticulo ", insertaEn);
                     }
                     else
                     {

@@ -144,12 +144,14 @@ public class JobTests
     [Fact]
     public void OrderUnderTheAppsNumberAddsUpThenTakesTodaysDate()
     {
-        Assert.Equal("APP-0001", (string)Post("insertaPedidoTriquitraque", Order("C002", "APP-0001", ("1005", 2, false)))!);
-        Assert.Equal("APP-0001", (string)Post("insertaPedidoTriquitraque", Order("C002", "APP-0001", ("1005", 1, false), ("1004", 1, true)))!);
+        Assert.Equal("APP-0001", (string)Post("insertaPedidoTriquitraque", Order("C001", "APP-0001", ("1005", 2, false)))!);
+        Assert.Equal("APP-0001", (string)Post("insertaPedidoTriquitraque", Order("C001", "APP-0001", ("1005", 1, false), ("1004", 1, true)))!);
 
         var items = Get("getOrderItems?codigoPedido=APP-0001")!.AsArray();
         Assert.Equal(3, (int)items.First(i => (string)i!["Sku"]! == "1005")!["Quantity"]!);
         Assert.Equal(1, (int)items.First(i => (string)i!["Sku"]! == "1004")!["Quantity"]!);
+        // the line added to keeps C001's 5%
+        Assert.Equal(5m, Row("select Descuento from VEDE007 where Documento = 'APP-0001' and IdArticulo = '1005'")[0]);
         Assert.Equal(new DateTime(1900, 1, 1), Row("select FechaPedido from VEMA005 where Documento = 'APP-0001'")[0]);
 
         Assert.True((bool)Post("updateOrderDate", new { consecutivo = "APP-0001" })!);
