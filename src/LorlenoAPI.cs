@@ -2404,6 +2404,8 @@ namespace TelleTo
 
                 }
                 reader.Close();
+                command.Dispose();
+                connection.Close();
 
                 return fillProds(prods, clienteId);
             }
@@ -2502,6 +2504,8 @@ namespace TelleTo
                         }
                     }
                     reader.Close();
+                    command.Dispose();
+                    connection.Close();
 
                     return list;
                 }

@@ -218,6 +218,12 @@ public class JobTests
         var best = Get("getBestSellers?clienteId=C001")!;
         Assert.Equal(new[] { "1002", "1005" }, Skus(best).OrderBy(s => s));
         Assert.Equal(2000m, (decimal)best.AsArray().First(p => (string)p!["Sku"]! == "1002")!["Price"]!);
+
+        // and gives its connections back: asked again, it opens no more of them on the ERP
+        long Connections() => (long)Row("select count(*) from pg_stat_activity where datname = 'erp'")[0]!;
+        long open = Connections();
+        for (int i = 0; i < 3; i++) Get("getBestSellers?clienteId=C001");
+        Assert.True(Connections() <= open);
     }
 
     [Fact]
