@@ -1033,6 +1033,7 @@ namespace TelleTo
         //Funcion para actualizar las imagenes de un producto en especifico
         public ImagesResponse getProductImages(string sku, string imagesOnDevice)
         {
+            SqlConnection connection = new SqlConnection(ConnectionString);
 
             try
             {
@@ -1047,7 +1048,6 @@ namespace TelleTo
 
                 string extraImagesParsed = "";
 
-                SqlConnection connection = new SqlConnection(ConnectionString);
                 connection.Open();
 
                 SqlCommand command = connection.CreateCommand();
@@ -1057,7 +1057,7 @@ namespace TelleTo
 
                 command.CommandText = query.ToString();
 
-                command.Parameters.AddWithValue("@SKU", Convert.ToInt32(sku));
+                command.Parameters.AddWithValue("@SKU", sku);
 
 
                 SqlDataReader reader = command.ExecuteReader();
@@ -1084,6 +1084,7 @@ namespace TelleTo
             }
             catch (Exception ex)
             {
+                connection.Close();
                 var response = new ImagesResponse() { success = false, errorMessage = "Ha ocurrido un error al consultar las images para este producto!" };
                 return response;
             }

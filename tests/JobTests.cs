@@ -109,6 +109,8 @@ public class JobTests
         var image = images["data"]![0]!;
         Assert.Equal("png", (string)image["Extension"]!);
         Assert.Equal(69, Convert.FromBase64String((string)image["PictureUrl"]!).Length);
+
+        Assert.Equal("A100", (string)Get("getProductImages?sku=A100&imagesOnDevice=")!["data"]![0]!["Name"]!);
     }
 
     [Fact]

@@ -97,12 +97,6 @@ public class RuleTests
     }
 
     [Fact]
-    public void ProductImagesOfASkuThatIsNotANumberFail()
-    {
-        Assert.False((bool)Get("getProductImages?sku=abc&imagesOnDevice=")!["success"]!);
-    }
-
-    [Fact]
     public void CatalogWithoutAClientIsAFault()
     {
         Assert.Contains("customerExternalId es requerido", Fault("getFullCatalogPricesByCustomer?customerExternalId="));

@@ -14,6 +14,7 @@ insert into CCPA001 (IdCliente, Descripcion, EMail, Direccion, Telefono, Notas, 
 
 insert into INPA003 values (1, 'Unidad'), (2, 'Caja'), (3, 'Kilo');
 
+-- A100, inactive and priced in no list, has letters in its code
 insert into INPA001 (IdArticulo, Descripcion, CodigoAuxiliar, CodigoBarra, IdGrupo, IdPresentacion, SaldoGeneral,
                      PrecioUltimaCompraC, PrecioCompraC, CantUnidDiferente, Impuesto, MontoImpuesto, MontoDescuento,
                      Activo, Inventario, FechaModificacion, FechaUltimaCompra) values
@@ -22,14 +23,16 @@ insert into INPA001 (IdArticulo, Descripcion, CodigoAuxiliar, CodigoBarra, IdGru
     ('1003', 'Frijoles Negros 900g', 'FR01', '7440001003', '02', 1, 80, 1100, 1000, 1, true, 13, 5, true, true, localtimestamp - interval '40 days', localtimestamp - interval '3 days'),
     ('1004', 'Aceite Vegetal 1L', 'AC01', '7440001004', '02', 1, 0, 1900, 1800, 1, true, 13, 0, true, true, localtimestamp - interval '40 days', localtimestamp - interval '40 days'),
     ('1005', 'Jabon en Polvo 1kg', 'JA01', '7440001005', '03', 2, 240, 1200, 1100, 12, true, 13, 0, true, true, localtimestamp - interval '40 days', localtimestamp - interval '40 days'),
-    ('1006', 'Cafe Molido 500g', 'CA01', '7440001006', '02', 1, 30, 2500, 2400, 1, true, 13, 0, false, true, localtimestamp - interval '40 days', localtimestamp - interval '40 days');
+    ('1006', 'Cafe Molido 500g', 'CA01', '7440001006', '02', 1, 30, 2500, 2400, 1, true, 13, 0, false, true, localtimestamp - interval '40 days', localtimestamp - interval '40 days'),
+    ('A100', 'Azucar Morena 1kg', 'AZ01', '7440001100', '01', 1, 0, 900, 850, 1, false, 0, 0, false, true, localtimestamp - interval '40 days', localtimestamp - interval '40 days');
 
 insert into INPA006 (IdLista, IdArticulo, Precio, Descuento) values
     (1, '1001', 1000, 0), (1, '1002', 2000, 0), (1, '1003', 1500, 10), (1, '1004', 2500, 0), (1, '1005', 1500, 0), (1, '1006', 3000, 0),
     (2, '1001', 950, 0), (2, '1002', 1900, 0), (2, '1003', 1400, 0), (2, '1004', 2400, 0), (2, '1005', 1450, 0), (2, '1006', 2900, 0);
 
--- a 1x1 PNG
-insert into INPA009 values ('1001', '\x89504e470d0a1a0a0000000d4948445200000001000000010802000000907753de0000000c49444154789c63f8cfc0000003010100c9fe92ef0000000049454e44ae426082');
+-- a 1x1 PNG, for 1001 and A100
+insert into INPA009 select IdArticulo, '\x89504e470d0a1a0a0000000d4948445200000001000000010802000000907753de0000000c49444154789c63f8cfc0000003010100c9fe92ef0000000049454e44ae426082'::bytea
+    from INPA001 where IdArticulo in ('1001', 'A100');
 
 insert into INDE001 (IdArticulo, IdBodega, Saldo) values
     ('1001', 1, 60), ('1001', 2, 40), ('1002', 1, 20), ('1002', 2, 30), ('1003', 1, 80), ('1003', 2, 0),
