@@ -693,7 +693,7 @@ namespace TelleTo
                         producto.Codigo = reader["ARTICULO"].ToString();
                         producto.Nombre = reader["DESCRIPCION"].ToString();
                         producto.Cantidad = Convert.ToInt32(reader["DISPONIBLE"]);
-                        producto.PrecioAnterior = (decimal)reader["PrecioUltimaCompraC"];
+                        producto.PrecioAnterior = reader["PrecioUltimaCompraC"] == DBNull.Value ? 0 : (decimal)reader["PrecioUltimaCompraC"];
                         producto.PrecioActual = (decimal)reader["PRECIO"];
                         producto.PrecioCosto = (decimal)reader["PrecioCompraC"];
                         producto.OrdenMinima = Convert.ToInt32(reader["CantUnidDiferente"]);
@@ -746,7 +746,7 @@ namespace TelleTo
                     {
                         producto.Codigo = reader["ARTICULO"].ToString();
                         producto.Nombre = reader["DESCRIPCION"].ToString();
-                        producto.Cantidad = Convert.ToInt32(reader["DISPONIBLE"] ?? 0);
+                        producto.Cantidad = Convert.ToInt32(reader["DISPONIBLE"] == DBNull.Value ? 0 : reader["DISPONIBLE"]);
                         if (reader["PrecioUltimaCompraC"] != DBNull.Value)
                         {
                             producto.PrecioAnterior = Convert.ToDecimal(reader["PrecioUltimaCompraC"]);
@@ -758,17 +758,17 @@ namespace TelleTo
 
                         if (WebConfigurationManager.AppSettings["pricePerTotalWeight"].ToString().Equals("S"))
                         {
-                            decimal precioUnitario = Convert.ToDecimal(reader["PRECIO"] ?? 0);
-                            int cantidadUnidadDiferente = Convert.ToInt32(reader["CantUnidDiferente"] ?? 1);
+                            decimal precioUnitario = Convert.ToDecimal(reader["PRECIO"] == DBNull.Value ? 0 : reader["PRECIO"]);
+                            int cantidadUnidadDiferente = Convert.ToInt32(reader["CantUnidDiferente"] == DBNull.Value ? 1 : reader["CantUnidDiferente"]);
                             producto.PrecioActual = precioUnitario * cantidadUnidadDiferente;
                             producto.OrdenMinima = 1;
                         }
                         else
                         {
-                            producto.PrecioActual = Convert.ToDecimal(reader["PRECIO"] ?? 0);
-                            producto.OrdenMinima = Convert.ToInt32(reader["CantUnidDiferente"] ?? 1);
+                            producto.PrecioActual = Convert.ToDecimal(reader["PRECIO"] == DBNull.Value ? 0 : reader["PRECIO"]);
+                            producto.OrdenMinima = Convert.ToInt32(reader["CantUnidDiferente"] == DBNull.Value ? 1 : reader["CantUnidDiferente"]);
                         }
-                        producto.PrecioCosto = Convert.ToDecimal(reader["PrecioCompraC"] ?? 0);
+                        producto.PrecioCosto = Convert.ToDecimal(reader["PrecioCompraC"] == DBNull.Value ? 0 : reader["PrecioCompraC"]);
                         if (Convert.ToBoolean(reader["Impuesto"]))
                         {
                             producto.Exento = false;
@@ -2187,7 +2187,7 @@ namespace TelleTo
 
                         producto.Codigo = reader["ARTICULO"].ToString();
                         producto.Nombre = reader["DESCRIPCION"].ToString();
-                        producto.Cantidad = Convert.ToInt32(reader["DISPONIBLE"] ?? 0);
+                        producto.Cantidad = Convert.ToInt32(reader["DISPONIBLE"] == DBNull.Value ? 0 : reader["DISPONIBLE"]);
 
                         if (reader["PrecioUltimaCompraC"] != DBNull.Value)
                         {
@@ -2204,11 +2204,11 @@ namespace TelleTo
                         }
                         else
                         {
-                            producto.PrecioActual = Convert.ToDecimal(reader["PRECIO"] ?? 0);
+                            producto.PrecioActual = Convert.ToDecimal(reader["PRECIO"] == DBNull.Value ? 0 : reader["PRECIO"]);
                         }
 
-                        producto.PrecioCosto = Convert.ToDecimal(reader["PrecioCompraC"] ?? 0);
-                        producto.OrdenMinima = Convert.ToInt32(reader["CantUnidDiferente"] ?? 1);
+                        producto.PrecioCosto = Convert.ToDecimal(reader["PrecioCompraC"] == DBNull.Value ? 0 : reader["PrecioCompraC"]);
+                        producto.OrdenMinima = Convert.ToInt32(reader["CantUnidDiferente"] == DBNull.Value ? 1 : reader["CantUnidDiferente"]);
                         if (Convert.ToBoolean(reader["Impuesto"]))
                         {
                             producto.Exento = false;

@@ -56,7 +56,10 @@ public class JobTests
     [Fact]
     public void ProductSync()
     {
-        Assert.Equal(new[] { "1001", "1003" }, Skus(Get("getProductChanges?fecha=" + Date(7)), "Codigo").Distinct().OrderBy(s => s));
+        var changes = Get("getProductChanges?fecha=" + Date(7))!;
+        Assert.Equal(new[] { "1001", "1003" }, Skus(changes, "Codigo").Distinct().OrderBy(s => s));
+        // 1001 has no last purchase price
+        Assert.Equal(0m, (decimal)changes.AsArray().First(p => (string)p!["Codigo"]! == "1001")!["PrecioAnterior"]!);
 
         var beans = Get("getProduct?artcode=1003")!;
         Assert.Equal(80, (int)beans["Cantidad"]!);

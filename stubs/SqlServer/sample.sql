@@ -14,11 +14,11 @@ insert into CCPA001 (IdCliente, Descripcion, EMail, Direccion, Telefono, Notas, 
 
 insert into INPA003 values (1, 'Unidad'), (2, 'Caja'), (3, 'Kilo');
 
--- A100, inactive and priced in no list, has letters in its code
+-- 1001 has no last purchase price; A100, inactive and priced in no list, has letters in its code
 insert into INPA001 (IdArticulo, Descripcion, CodigoAuxiliar, CodigoBarra, IdGrupo, IdPresentacion, SaldoGeneral,
                      PrecioUltimaCompraC, PrecioCompraC, CantUnidDiferente, Impuesto, MontoImpuesto, MontoDescuento,
                      Activo, Inventario, FechaModificacion, FechaUltimaCompra) values
-    ('1001', 'Arroz Blanco 1kg', 'AR01', '7440001001', '01', 1, 100, 800, 750, 1, false, 0, 0, true, true, localtimestamp - interval '1 day', localtimestamp - interval '40 days'),
+    ('1001', 'Arroz Blanco 1kg', 'AR01', '7440001001', '01', 1, 100, null, 750, 1, false, 0, 0, true, true, localtimestamp - interval '1 day', localtimestamp - interval '40 days'),
     ('1002', 'Arroz Integral 2kg', 'AR02', '7440001002', '01', 1, 50, 1600, 1500, 1, false, 0, 0, true, true, localtimestamp - interval '40 days', localtimestamp - interval '40 days'),
     ('1003', 'Frijoles Negros 900g', 'FR01', '7440001003', '02', 1, 80, 1100, 1000, 1, true, 13, 5, true, true, localtimestamp - interval '40 days', localtimestamp - interval '3 days'),
     ('1004', 'Aceite Vegetal 1L', 'AC01', '7440001004', '02', 1, 0, 1900, 1800, 1, true, 13, 0, true, true, localtimestamp - interval '40 days', localtimestamp - interval '40 days'),

@@ -31,7 +31,7 @@ create table INPA003 (IdPresentacion integer primary key, Descripcion varchar(10
 create table INPA001 (
     IdArticulo varchar(20) primary key, Descripcion varchar(100) not null, CodigoAuxiliar varchar(20), CodigoBarra varchar(30),
     IdGrupo varchar(10), IdPresentacion integer not null references INPA003, SaldoGeneral integer not null default 0,
-    PrecioUltimaCompraC numeric(18,2) not null default 0, PrecioCompraC numeric(18,2) not null default 0,
+    PrecioUltimaCompraC numeric(18,2) default 0, PrecioCompraC numeric(18,2) not null default 0,
     CantUnidDiferente integer not null default 1, Impuesto boolean not null default true, MontoImpuesto numeric(5,2) not null default 0,
     MontoDescuento numeric(5,2) not null default 0, Activo boolean not null default true, Inventario boolean not null default true,
     FechaModificacion timestamp, FechaUltimaCompra timestamp);
