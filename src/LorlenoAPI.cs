@@ -1105,7 +1105,7 @@ namespace TelleTo
                 query.Append("inner join INPA001 p on pr.IdArticulo = p.IdArticulo ");
                 query.Append("where pr.IdLista = @IdLista and pr.IdArticulo = @IdArticulo ");
                 connection.Open();
-                using (SqlCommand command = new SqlCommand(string.Format(query.ToString(), new object[0]), connection))
+                using (SqlCommand command = new SqlCommand(query.ToString(), connection))
                 {
                     command.Parameters.Add(new SqlParameter("@IdLista", cliente.IdListaPrecio));
                     command.Parameters.Add(new SqlParameter("@IdArticulo", sku));
@@ -1349,7 +1349,7 @@ namespace TelleTo
             {
                 try
                 {
-                    using (SqlCommand command = new SqlCommand(string.Format(queryLinea.ToString(), new object[0]), connection, transaction))
+                    using (SqlCommand command = new SqlCommand(queryLinea.ToString(), connection, transaction))
                     {
                         command.Parameters.Add(new SqlParameter("@Documento", line.Documento));
                         command.Parameters.Add(new SqlParameter("@IdArticulo", line.IdArticulo));
@@ -1657,7 +1657,7 @@ namespace TelleTo
             StringBuilder query = new StringBuilder("select TOP 1 Documento from VEMA005 WITH (UPDLOCK, HOLDLOCK) WHERE Documento not like '%[a-zA-Z]%' ORDER BY Documento DESC");
 
 
-            using (SqlCommand command = new SqlCommand(string.Format(query.ToString(), new object[0]), connection, transaction))
+            using (SqlCommand command = new SqlCommand(query.ToString(), connection, transaction))
             {
                 using (SqlDataReader dataReader = command.ExecuteReader())
                 {
@@ -1689,7 +1689,7 @@ namespace TelleTo
 
             StringBuilder query = new StringBuilder("select TOP 1 Documento from VEMA005 WITH (UPDLOCK, HOLDLOCK) WHERE Documento like '%TMAS%' ORDER BY Documento DESC");
 
-            using (SqlCommand command = new SqlCommand(string.Format(query.ToString(), new object[0]), connection, transaction))
+            using (SqlCommand command = new SqlCommand(query.ToString(), connection, transaction))
             {
                 using (SqlDataReader dataReader = command.ExecuteReader())
                 {
@@ -1935,7 +1935,7 @@ namespace TelleTo
             query.Append("where lp.IdLista = @IdLista and lp.IdArticulo = @IdArticulo ");
 
 
-            using (SqlCommand command = new SqlCommand(string.Format(query.ToString(), new object[0]), connection, transaction))
+            using (SqlCommand command = new SqlCommand(query.ToString(), connection, transaction))
             {
                 command.Parameters.Add(new SqlParameter("@IdLista", idLista));
                 command.Parameters.Add(new SqlParameter("@IdArticulo", codigo));
@@ -1974,7 +1974,7 @@ namespace TelleTo
 
 
 
-            using (SqlCommand command = new SqlCommand(string.Format(query.ToString(), new object[0]), connection, transaction))
+            using (SqlCommand command = new SqlCommand(query.ToString(), connection, transaction))
             {
                 command.Parameters.Add(new SqlParameter("@IdArticulo", artcod));
                 command.Parameters.Add(new SqlParameter("@CodigoCliente", clicod));
@@ -3186,7 +3186,7 @@ namespace TelleTo
 
                 try
                 {
-                    using (SqlCommand command = new SqlCommand(string.Format(queryLinea.ToString(), new object[0]), connection, transaction))
+                    using (SqlCommand command = new SqlCommand(queryLinea.ToString(), connection, transaction))
                     {
                         command.Parameters.Add(new SqlParameter("@Documento", line.Documento));
                         command.Parameters.Add(new SqlParameter("@IdArticulo", line.IdArticulo));
@@ -3225,7 +3225,7 @@ namespace TelleTo
 
             try
             {
-                using (SqlCommand command = new SqlCommand(string.Format(query.ToString(), new object[0]), connection, transaction))
+                using (SqlCommand command = new SqlCommand(query.ToString(), connection, transaction))
                 {
                     command.Parameters.Add(new SqlParameter("Consecutivo", consecutivo));
                     command.Parameters.Add(new SqlParameter("IdArticulo", idArticulo));
@@ -3287,7 +3287,7 @@ namespace TelleTo
             {
                 StringBuilder query = new StringBuilder("select * from CCPA001DE5 where IdCliente = @CLIENTE ");
 
-                using (SqlCommand command = new SqlCommand(string.Format(query.ToString(), new object[0]), connection, transaction))
+                using (SqlCommand command = new SqlCommand(query.ToString(), connection, transaction))
                 {
                     command.Parameters.Add(new SqlParameter("@CLIENTE", cliente));
                     using (SqlDataReader dataReader = command.ExecuteReader())
@@ -3327,7 +3327,7 @@ namespace TelleTo
             {
                 StringBuilder query = new StringBuilder("select * from ccpa001de6 where IdCliente = @CLIENTE ");
 
-                using (SqlCommand command = new SqlCommand(string.Format(query.ToString(), new object[0]), connection, transaction))
+                using (SqlCommand command = new SqlCommand(query.ToString(), connection, transaction))
                 {
                     command.Parameters.Add(new SqlParameter("@CLIENTE", cliente));
                     using (SqlDataReader dataReader = command.ExecuteReader())
@@ -3441,7 +3441,7 @@ namespace TelleTo
                         query.Append("inner join INPA001 p on d.IdArticulo = p.IdArticulo ");
                         query.Append("where d.IdArticulo = @SKU and c.IdCliente = @CLIENTE ");
                     }
-                    using (SqlCommand cmd = new SqlCommand(string.Format(query.ToString(), new object[0]), conn))
+                    using (SqlCommand cmd = new SqlCommand(query.ToString(), conn))
                     {
                         cmd.Parameters.Add(new SqlParameter("@CLIENTE", clienteId));
                         cmd.Parameters.Add(new SqlParameter("@SKU", sku));
@@ -3490,7 +3490,7 @@ namespace TelleTo
                     string timeZone = System.Environment.OSVersion.Platform == PlatformID.Win32NT ? "Central America Standard Time" : "America/Costa_Rica";
                     TimeZoneInfo tst = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
 
-                    using (SqlCommand cmd = new SqlCommand(string.Format(query.ToString(), new object[0]), conn))
+                    using (SqlCommand cmd = new SqlCommand(query.ToString(), conn))
                     {
                         cmd.Parameters.Add(new SqlParameter("@FECHA", fecha));
                         using (SqlDataReader reader = cmd.ExecuteReader())
@@ -3541,7 +3541,7 @@ namespace TelleTo
                         query2.Append("from CODE001 ");
                         query2.Append("where Documento IN (" + parametros + ")");
 
-                        command.CommandText = String.Format(query2.ToString());
+                        command.CommandText = query2.ToString();
 
                         using (command)
                         {
