@@ -1818,7 +1818,7 @@ namespace TelleTo
                     Productos product = getPrecioArticulo(pedidoLinea.artCod, clicod);
 
                     priceNDisc = new List<decimal>();
-                    priceNDisc.Add(product.Price); ;
+                    priceNDisc.Add(product.Price);
                     priceNDisc.Add(product.Descuento);
                     idGrupo = product.idGrupo;
 
@@ -2708,7 +2708,8 @@ namespace TelleTo
                 if (reader.HasRows)
                 {
                     while (reader.Read())
-                    {Productos producto = new Productos();
+                    {
+                        Productos producto = new Productos();
                         producto.Name = reader["DESCRIPCION"].ToString();
 
                         if (WebConfigurationManager.AppSettings["pricePerTotalWeight"].ToString().Equals("S"))
@@ -2902,7 +2903,7 @@ namespace TelleTo
                             while (dataReader.Read())
                             {
                                 UnidadMedida unidadMedida = new UnidadMedida();
-                                unidadMedida.idPresentacion = Convert.ToInt32(dataReader["IdPresentacion"]); ;
+                                unidadMedida.idPresentacion = Convert.ToInt32(dataReader["IdPresentacion"]);
                                 unidadMedida.Descripcion = dataReader["Descripcion"].ToString();
                                 list.Add(unidadMedida);
                             }
