@@ -803,12 +803,6 @@ namespace TelleTo
 
             //aun no se sabe que tablas tendran la hoja de ruta asi que se consulta en la tabla de inventarios en la general
             string multibodega = WebConfigurationManager.AppSettings["multiBodega"];
-            string maxDias;
-            StringBuilder cantidadPedida;
-            StringBuilder query;
-            SqlDataReader reader;
-            int cantidadPedidas;
-            int? remainingData;
             try
             {
                 connection.Open();
@@ -816,9 +810,9 @@ namespace TelleTo
                 SqlCommand command = connection.CreateCommand();
 
                 //Consulta el maximo de dias para sacarle vencimiento a los pedidos
-                maxDias = WebConfigurationManager.AppSettings["MaxDiasPedido"].ToString();
+                string maxDias = WebConfigurationManager.AppSettings["MaxDiasPedido"].ToString();
                 //buscamos la cantidad pendiente de entregas
-                cantidadPedida = new StringBuilder("");
+                StringBuilder cantidadPedida = new StringBuilder("");
                 if (maxDias != null && Convert.ToInt32(maxDias) > 0)
                 {
                     cantidadPedida.Append(", (select COALESCE(SUM(l.CantPedida),0) from VEDE007 l ");
@@ -826,7 +820,7 @@ namespace TelleTo
                     cantidadPedida.Append("where pr.Estado NOT IN (4,6) and l.IdArticulo = p.IdArticulo and pr.FechaPedido >= GETDATE()-" + maxDias + ") as CantidadPedida ");
                 }
 
-                query = new StringBuilder("");
+                StringBuilder query = new StringBuilder("");
 
                 if (multibodega != null && multibodega.ToString().Equals("S"))
                 {
@@ -848,19 +842,18 @@ namespace TelleTo
 
                 command.Parameters.AddWithValue("@artcod", artcode);
 
-                reader = command.ExecuteReader();
+                SqlDataReader reader = command.ExecuteReader();
 
                 if (reader.Read())
                 {
-                    cantidadPedidas = 0;
+                    int cantidadPedidas = 0;
                     if (Convert.ToInt32(maxDias) > 0)
                     {
                         cantidadPedidas = Convert.ToInt32(reader["CantidadPedida"]);
                     }
 
                     response = Convert.ToInt32(reader["SaldoGeneral"]) - cantidadPedidas;
-                    remainingData = response;
-                    if (remainingData < 0)
+                    if (response < 0)
                     {
                         response = 0;
                     }
