@@ -1060,8 +1060,8 @@ namespace TelleTo
                     while (reader.Read())
                     {
                         ImageJSON image = new ImageJSON();
-                        byte[] ms = (byte[])reader["Foto"];
-                        image.PictureUrl = Convert.ToBase64String(ms);
+                        byte[] foto = (byte[])reader["Foto"];
+                        image.PictureUrl = Convert.ToBase64String(foto);
                         image.Name = reader["IdArticulo"].ToString();
                         image.Title = "1";
                         var extension = GetFileExtension(image.PictureUrl);
