@@ -1162,9 +1162,9 @@ namespace TelleTo
                     proceso.Append("\n INICIO de la insercion \n ");
                     //Variables de apoyo para guardar las operacioens de comparacion
                     decimal subtotales = 0;
-                    decimal descuentosExemptos = 0;
-                    decimal exento = 0;
-                    decimal totalGravados = 0;
+                    decimal descuentosGravados = 0;
+                    decimal descuentosExentos = 0;
+                    decimal totalImpuestos = 0;
                     decimal subtotalGravado = 0;
                     decimal subtotalExento = 0;
 
@@ -1215,13 +1215,13 @@ namespace TelleTo
                         {
                             subtotalGravado += line.Subtotal;
 
-                            totalGravados += (line.Total * line.ImpVenta);
+                            totalImpuestos += (line.Total * line.ImpVenta);
 
                             if (line.Descuento > 0)
                             {
                                 decimal descContabilizado = (line.Subtotal) * (line.Descuento / 100);
 
-                                descuentosExemptos += descContabilizado;
+                                descuentosGravados += descContabilizado;
                             }
                         }
                         else   //Es exento
@@ -1232,7 +1232,7 @@ namespace TelleTo
                             {
                                 decimal descContabilizado = (line.Subtotal) * (line.Descuento / 100);
 
-                                exento += descContabilizado;
+                                descuentosExentos += descContabilizado;
                             }
                         }
                         subtotales += line.Subtotal;
@@ -1241,14 +1241,14 @@ namespace TelleTo
                     {
                         decimal descuentoTotal = Math.Round((subtotales * Convert.ToDecimal(customer.Descuento / 100)), 2);
 
-                        descuentosExemptos = Math.Round((subtotalGravado * Convert.ToDecimal(customer.Descuento / 100)), 2);
+                        descuentosGravados = Math.Round((subtotalGravado * Convert.ToDecimal(customer.Descuento / 100)), 2);
 
-                        exento = descuentoTotal - descuentosExemptos;
+                        descuentosExentos = descuentoTotal - descuentosGravados;
 
                     }
-                    //restarle al monto de subtotalGravado el monto de descuentosExemptos
+                    //restarle al monto de subtotalGravado el monto de descuentosGravados
 
-                    subtotalGravado = subtotalGravado - descuentosExemptos;
+                    subtotalGravado = subtotalGravado - descuentosGravados;
 
 
                     //Se asigna los parametros para el query de insert del pedido
@@ -1261,11 +1261,11 @@ namespace TelleTo
                     command.Parameters.Add(new SqlParameter("@Cotizacion", ""));
                     command.Parameters.Add(new SqlParameter("@IdMoneda", 1));
                     command.Parameters.Add(new SqlParameter("@IdVendedor", pedido.agente));
-                    command.Parameters.Add(new SqlParameter("@DescExento", exento));
-                    command.Parameters.Add(new SqlParameter("@DescGravado", descuentosExemptos));
+                    command.Parameters.Add(new SqlParameter("@DescExento", descuentosExentos));
+                    command.Parameters.Add(new SqlParameter("@DescGravado", descuentosGravados));
                     command.Parameters.Add(new SqlParameter("@MontoExento", subtotalExento));
                     command.Parameters.Add(new SqlParameter("@MontoGravado", subtotalGravado));
-                    command.Parameters.Add(new SqlParameter("@ImpVenta", Math.Round(totalGravados, 2)));
+                    command.Parameters.Add(new SqlParameter("@ImpVenta", Math.Round(totalImpuestos, 2)));
                     command.Parameters.Add(new SqlParameter("@TipoCambio", tipoCambio));
                     command.Parameters.Add(new SqlParameter("@Observaciones", pedido.observaciones));
                     command.Parameters.Add(new SqlParameter("@Realizador", "Pedido realizado por: " + pedido.agente));
@@ -2998,8 +2998,8 @@ namespace TelleTo
                     proceso.AppendFormat("\n INICIO de la {0} \n ", tipoInsercion);
                     //Variables de apoyo para guardar las operacioens de comparacion
                     decimal subtotales = 0;
-                    decimal descuentosExemptos = 0;
-                    decimal exento = 0;
+                    decimal descuentosGravados = 0;
+                    decimal descuentosExentos = 0;
                     decimal totalExcentos = 0;
                     decimal totalGravados = 0;
                     decimal totalImpuestos = 0;
@@ -3048,7 +3048,7 @@ namespace TelleTo
                             {
                                 decimal descContabilizado = (line.Subtotal) * (line.Descuento / 100);
 
-                                descuentosExemptos += descContabilizado;
+                                descuentosGravados += descContabilizado;
                             }
                         }
                         else   //Es exento
@@ -3059,7 +3059,7 @@ namespace TelleTo
                             {
                                 decimal descContabilizado = (line.Subtotal) * (line.Descuento / 100);
 
-                                exento += descContabilizado;
+                                descuentosExentos += descContabilizado;
                             }
                         }
                         subtotales += line.Subtotal;
@@ -3068,14 +3068,14 @@ namespace TelleTo
                     {
                         decimal descuentoTotal = Math.Round((subtotales * Convert.ToDecimal(customer.Descuento / 100)), 2);
 
-                        descuentosExemptos = Math.Round((totalGravados * Convert.ToDecimal(customer.Descuento / 100)), 2);
+                        descuentosGravados = Math.Round((totalGravados * Convert.ToDecimal(customer.Descuento / 100)), 2);
 
-                        exento = descuentoTotal - descuentosExemptos;
+                        descuentosExentos = descuentoTotal - descuentosGravados;
 
                     }
-                    //restar al monto de totalGravados el monto de descuentosExemptos
+                    //restar al monto de totalGravados el monto de descuentosGravados
 
-                    totalGravados = totalGravados - descuentosExemptos;
+                    totalGravados = totalGravados - descuentosGravados;
                     //fin seccion para decreto ejecutivo
                     DateTime fecha = new DateTime(1900, 1, 1);
                     //Se asigna los parametros para el query de insert del pedido
@@ -3088,10 +3088,10 @@ namespace TelleTo
                     command.Parameters.Add(new SqlParameter("@Cotizacion", ""));
                     command.Parameters.Add(new SqlParameter("@IdMoneda", 1));
                     command.Parameters.Add(new SqlParameter("@IdVendedor", pedido.agente));
-                    command.Parameters.Add(new SqlParameter("@DescExento", exento));
-                    command.Parameters.Add(new SqlParameter("@DescGravado", descuentosExemptos));
+                    command.Parameters.Add(new SqlParameter("@DescExento", descuentosExentos));
+                    command.Parameters.Add(new SqlParameter("@DescGravado", descuentosGravados));
                     command.Parameters.Add(new SqlParameter("@MontoExento", totalExcentos));
-                    command.Parameters.Add(new SqlParameter("@MontoGravado", (totalGravados + descuentosExemptos)));
+                    command.Parameters.Add(new SqlParameter("@MontoGravado", (totalGravados + descuentosGravados)));
                     command.Parameters.Add(new SqlParameter("@ImpVenta", totalImpuestos));
                     command.Parameters.Add(new SqlParameter("@TipoCambio", tipoCambio));
                     command.Parameters.Add(new SqlParameter("@Observaciones", pedido.observaciones));
