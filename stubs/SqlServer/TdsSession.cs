@@ -177,9 +177,7 @@ sealed class TdsSession
         ack.Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 });
         ack.BVarchar("Microsoft SQL Server");
         ack.Bytes(new byte[] { 15, 0, 0x07, 0xD0 });
-        t.Byte(TokenLoginAck);
-        t.UShort(ack.Length);
-        t.Bytes(ack.ToArray());
+        t.Token(TokenLoginAck, ack);
         t.Done(TokenDone, 0, 0, 0);
         Send(t);
         return true;
@@ -427,6 +425,14 @@ sealed class TdsSession
         public void BVarchar(string s) { Byte(s.Length); Bytes(Encoding.Unicode.GetBytes(s)); }
         public void UsVarchar(string s) { UShort(s.Length); Bytes(Encoding.Unicode.GetBytes(s)); }
 
+        // A token whose body is prefixed by its length.
+        public void Token(byte token, Tokens body)
+        {
+            Byte(token);
+            UShort(body.Length);
+            Bytes(body.ToArray());
+        }
+
         public void Done(byte token, ushort status, ushort command, long rows)
         {
             Byte(token);
@@ -445,9 +451,7 @@ sealed class TdsSession
             e.BVarchar("localhost");
             e.BVarchar("");
             e.Int(1);
-            Byte(TokenError);
-            UShort(e.Length);
-            Bytes(e.ToArray());
+            Token(TokenError, e);
         }
 
         public void EnvChange(byte type, string newValue, string oldValue)
@@ -456,9 +460,7 @@ sealed class TdsSession
             e.Byte(type);
             e.BVarchar(newValue);
             e.BVarchar(oldValue);
-            Byte(TokenEnvChange);
-            UShort(e.Length);
-            Bytes(e.ToArray());
+            Token(TokenEnvChange, e);
         }
 
         public void EnvChangeBinary(byte type, byte[] newValue, byte[] oldValue)
